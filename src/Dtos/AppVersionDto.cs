@@ -1,0 +1,7 @@
+namespace SolnoVan.Dtos
+{
+    public class AppVersionDto
+    {
+        public decimal Version { get; set; }
+    }
+}
