@@ -142,7 +142,7 @@ namespace SolnoVan
                 }
             }
 
-            if (apiManager.GetLatestAppVerison().Version > appVerison)
+            if (apiManager.GetLatestAppVerison()?.Version > appVerison)
             {
                 NewVersionLink1.Visibility = Visibility.Visible;
                 MessageBoxResult res = MessageBox.Show("New version of the app is avalible, go to download page now?", "New version avalible", MessageBoxButton.YesNo);
@@ -424,7 +424,7 @@ namespace SolnoVan
 
         private void BtnConnect_Click(object sender, RoutedEventArgs e)
         {
-            if (!string.IsNullOrEmpty(portsComboBox.SelectedItem.ToString()))
+            if (!string.IsNullOrEmpty(portsComboBox.SelectedItem?.ToString()))
             {
                 OpenPortAndAddToList(portsComboBox.SelectedItem.ToString());
             }
@@ -432,7 +432,7 @@ namespace SolnoVan
 
         private void BtnDisconnect_Click(object sender, RoutedEventArgs e)
         {
-            CurrentPort.Close();
+            CurrentPort?.Close();
         }
 
         private void BtnScanRings_Click(object sender, RoutedEventArgs e)
@@ -459,6 +459,12 @@ namespace SolnoVan
             {
                 List<int> indexes = ringsOnHubIndexes;
                 bool allSuccess = true;
+
+                if (indexes == null)
+                {
+                    MessageBox.Show("Scan rings first", "Error");
+                    return;
+                }
 
                 Dispatcher.Invoke(DispatcherPriority.Send, new UpdateUiTextDelegate(ShowRingLabelsOnUiReset), "");
 
@@ -505,6 +511,12 @@ namespace SolnoVan
         public async Task<bool> UploadFirmware(int index, bool showDoneMessage = true)
         {
             bool success = true;
+
+            if (CurrentPort == null)
+            {
+                MessageBox.Show("Port not opened", "Error");
+                return false;
+            }
 
             VerificationError = false;
 
