@@ -177,7 +177,7 @@ namespace SolnoVan
             port.LogDateTime = true; // Enable logging date and time (unnecessary overhead performance-wise)
 
             port.LogInput = false;
-            port.LogFile = Path.Combine(Path.GetTempPath(), DateTime.Now.ToString("d") + " - " + portname + ".txt");
+            port.LogFile = Path.Combine(Path.GetTempPath(), DateTime.Now.ToString("yyyy-MM-dd") + " - " + portname + ".txt");
 
             port.Open();
 
@@ -557,6 +557,7 @@ namespace SolnoVan
             {
                 proc.Kill();
             }
+            proc.WaitForExit();
 
             if (proc.ExitCode == 0)
             {
@@ -573,6 +574,7 @@ namespace SolnoVan
                 success = false;
                 MessageBox.Show("Error while updating firmware. Open log to view details", "Error");
             }
+            proc.Dispose();
 
             await Task.Delay(200);
             OpenPortAndAddToList(CurrentPort.CustomPortName);
