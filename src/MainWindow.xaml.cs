@@ -292,27 +292,27 @@ namespace SolnoVan
             int index = int.Parse(text);
             if (index == 1)
             {
-                LabelRing1.Content = "Success   ";
+                LabelRing1.Content = successText;
                 LabelRing1.Visibility = Visibility.Visible;
             }
             if (index == 2)
             {
-                LabelRing2.Content = "Success   ";
+                LabelRing2.Content = successText;
                 LabelRing2.Visibility = Visibility.Visible;
             }
             if (index == 3)
             {
-                LabelRing3.Content = "Success   ";
+                LabelRing3.Content = successText;
                 LabelRing3.Visibility = Visibility.Visible;
             }
             if (index == 4)
             {
-                LabelRing4.Content = "Success   ";
+                LabelRing4.Content = successText;
                 LabelRing4.Visibility = Visibility.Visible;
             }
             if (index == 5)
             {
-                LabelRing5.Content = "Success   ";
+                LabelRing5.Content = successText;
                 LabelRing5.Visibility = Visibility.Visible;
             }
         }
@@ -322,27 +322,27 @@ namespace SolnoVan
             int index = int.Parse(text);
             if (index == 1)
             {
-                LabelRing1.Content = "Error   ";
+                LabelRing1.Content = errorText;
                 LabelRing1.Visibility = Visibility.Visible;
             }
             if (index == 2)
             {
-                LabelRing2.Content = "Error   ";
+                LabelRing2.Content = errorText;
                 LabelRing2.Visibility = Visibility.Visible;
             }
             if (index == 3)
             {
-                LabelRing3.Content = "Error   ";
+                LabelRing3.Content = errorText;
                 LabelRing3.Visibility = Visibility.Visible;
             }
             if (index == 4)
             {
-                LabelRing4.Content = "Error   ";
+                LabelRing4.Content = errorText;
                 LabelRing4.Visibility = Visibility.Visible;
             }
             if (index == 5)
             {
-                LabelRing5.Content = "Error   ";
+                LabelRing5.Content = errorText;
                 LabelRing5.Visibility = Visibility.Visible;
             }
         }
