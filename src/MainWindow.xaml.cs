@@ -192,13 +192,11 @@ namespace SolnoVan
         // Called when the serial port faults with the serial port as a parameter
         private void SerialPort_Faulted(object sender, ConnectionEventArgs e)
         {
-            SerialPort sp = (SerialPort)sender;
         }
 
         // Called when disconnecting from the serial port with the serial port as a parameter
         private void SerialPort_Disconnected(object sender, ConnectionEventArgs e)
         {
-            SerialPort sp = (SerialPort)sender;
         }
 
         // Called when connecting to the serial port with the serial port as a parameter
