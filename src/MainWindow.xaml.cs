@@ -144,7 +144,7 @@ namespace SolnoVan
 
             if (apiManager.GetLatestAppVerison()?.Version > appVerison)
             {
-                NewVersionLink1.Visibility = Visibility.Visible;
+                NewVersionLink.Visibility = Visibility.Visible;
                 MessageBoxResult res = MessageBox.Show("New version of the app is avalible, go to download page now?", "New version avalible", MessageBoxButton.YesNo);
                 if (res == MessageBoxResult.Yes)
                 {
